@@ -50,6 +50,11 @@ namespace FenneNex.Tests {
             return null;
         }
 
+        /// <summary>A copy of the stand-in's sample desktop, which a run may rewrite.</summary>
+        internal static string SampleDesktop() {
+            return TempFile(File.ReadAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/win32/desktop.txt")));
+        }
+
         internal static string TempFile(string content) {
             var path = Path.GetTempFileName();
             File.WriteAllText(path, content);

@@ -8,6 +8,11 @@
  *                                                      2 minimised, 3 maximised; screen pixels)
  *      foreground N                                  (1-based window line; default 1)
  *      input-desktop NAME                            (default Default; Winlogon = secure desktop)
+ *      adapter LUIDHIGH LUIDLOW FLAGS NAME           (a graphics card; luid parts in hex, FLAGS 2 =
+ *                                                      software adapter)
+ *      gpu-engine INSTANCE PERCENT                   (a GPU Engine counter instance, such as
+ *                                                      pid_1234_luid_0x00000000_0x0000abcd_phys_0_eng_0_engtype_3D,
+ *                                                      and its utilization percentage)
  *    It is read again when it changes, and SetWindowPlacement writes moved windows back to it.
  *    A window placement's normal rectangle is its screen rectangle here.
  *  - SendInput moves the cursor, writes each injected event as a line to the file named by
@@ -17,7 +22,9 @@
  *    FENNENEX_LOCAL_INPUT: "move X Y", "down X Y", "up X Y" (left button) or "key VK".
  *  - Processor and memory figures come from /proc/stat and /proc/meminfo; processes and tokens
  *    answer for pids that exist in /proc (integrity high for root's, medium for others').
- *  - pdh and dxgi report no graphics card; the input desktop belongs to the active session.
+ *  - pdh serves the GPU Engine utilization counter from the gpu-engine lines, dxgi enumerates the
+ *    adapter lines; with no adapter line there is no graphics card and the counter can't be added.
+ *    The input desktop belongs to the active session.
  */
 #define _GNU_SOURCE
 #include <stdint.h>
@@ -40,18 +47,25 @@ typedef intptr_t (*HookProc)(int, uintptr_t, void *);
 
 #define MAX_MONITORS 16
 #define MAX_WINDOWS 128
+#define MAX_ADAPTERS 16
+#define MAX_ENGINES 128
 #define MONITOR_BASE 0x1000
 #define WINDOW_BASE 0x10
 #define CREATED_BASE 0x400
 
 typedef struct { char name[32]; RECT bounds, work; unsigned dpi; } Monitor;
 typedef struct { uint32_t pid; int show; RECT rect; char title[256]; uint32_t style; int used; } Window;
+typedef struct { uint32_t luid_high, luid_low, flags; char name[256]; } Adapter;
+typedef struct { char instance[128]; double percent; } Engine;
 
 static pthread_mutex_t lock = PTHREAD_RECURSIVE_MUTEX_INITIALIZER_NP;
 static Monitor monitors[MAX_MONITORS];
 static int monitor_count;
 static Window windows[MAX_WINDOWS], created[16];
 static int window_count, foreground = WINDOW_BASE;
+static Adapter adapters[MAX_ADAPTERS];
+static Engine engines[MAX_ENGINES];
+static int adapter_count, engine_count;
 static char input_desktop[32] = "Default";
 static struct timespec loaded;
 static POINT cursor = { -1, -1 };
@@ -70,7 +84,7 @@ static void load(void) {
     FILE *file = fopen(path, "r");
     if (!file) return;
     loaded = info.st_mtim;
-    monitor_count = window_count = 0;
+    monitor_count = window_count = adapter_count = engine_count = 0;
     foreground = WINDOW_BASE;
     strcpy(input_desktop, "Default");
     char line[512];
@@ -78,6 +92,8 @@ static void load(void) {
         line[strcspn(line, "\r\n")] = 0;
         Monitor *m = &monitors[monitor_count];
         Window *w = &windows[window_count];
+        Adapter *a = &adapters[adapter_count];
+        Engine *e = &engines[engine_count];
         int offset = 0, index;
         if (monitor_count < MAX_MONITORS && sscanf(line, "monitor %31s %d %d %d %d %d %d %d %d %u", m->name,
                 &m->bounds.left, &m->bounds.top, &m->bounds.right, &m->bounds.bottom, &m->work.left,
@@ -89,6 +105,12 @@ static void load(void) {
             w->style = 0x10CF0000; /* visible overlapped window with a caption */
             w->used = 1;
             window_count++;
+        } else if (adapter_count < MAX_ADAPTERS && sscanf(line, "adapter %x %x %u %n", &a->luid_high, &a->luid_low,
+                &a->flags, &offset) == 3 && offset > 0) {
+            snprintf(a->name, sizeof a->name, "%s", line + offset);
+            adapter_count++;
+        } else if (engine_count < MAX_ENGINES && sscanf(line, "gpu-engine %127s %lf", e->instance, &e->percent) == 2) {
+            engine_count++;
         } else if (sscanf(line, "foreground %d", &index) == 1) {
             foreground = WINDOW_BASE + index - 1;
         } else {
@@ -116,6 +138,9 @@ static void save(void) {
     if (foreground >= WINDOW_BASE && foreground < WINDOW_BASE + window_count)
         fprintf(file, "foreground %d\n", foreground - WINDOW_BASE + 1);
     fprintf(file, "input-desktop %s\n", input_desktop);
+    for (int i = 0; i < adapter_count; i++)
+        fprintf(file, "adapter 0x%08x 0x%08x %u %s\n", adapters[i].luid_high, adapters[i].luid_low, adapters[i].flags, adapters[i].name);
+    for (int i = 0; i < engine_count; i++) fprintf(file, "gpu-engine %s %g\n", engines[i].instance, engines[i].percent);
     fclose(file);
     struct stat info;
     if (stat(path, &info) == 0) loaded = info.st_mtim;
@@ -628,8 +653,93 @@ BOOL GlobalMemoryStatusEx(MemoryStatus *status) {
     return 1;
 }
 
-/* ---- pdh and dxgi: no graphics card on this machine ---- */
+/* ---- pdh and dxgi: graphics cards and engine load from the desktop file ---- */
 
-DWORD PdhOpenQueryW(const WCHAR *source, uintptr_t data, void **query) { *query = NULL; return 0x800007D5; /* PDH_NO_DATA */ }
-DWORD PdhCloseQuery(void *query) { return 0; }
-int CreateDXGIFactory1(void *iid, void **factory) { *factory = NULL; return (int)0x887A0002; /* DXGI_ERROR_NOT_FOUND */ }
+/* A query holds the engine lines as they were at its last collection; its counter handle is itself. */
+typedef struct { int collected, count; Engine items[MAX_ENGINES]; } Query;
+typedef struct { WCHAR *name; DWORD status; double value; } CounterItem;
+
+DWORD PdhOpenQueryW(const WCHAR *source, uintptr_t data, void **query) {
+    *query = calloc(1, sizeof(Query));
+    return *query ? 0 : 0x800007D5; /* PDH_NO_DATA */
+}
+
+DWORD PdhAddEnglishCounterW(void *query, const WCHAR *path, uintptr_t data, void **counter) {
+    char name[128];
+    narrow(path, name, sizeof name);
+    pthread_mutex_lock(&lock);
+    load();
+    int found = adapter_count > 0 && strcmp(name, "\\GPU Engine(*)\\Utilization Percentage") == 0;
+    pthread_mutex_unlock(&lock);
+    *counter = found ? query : NULL;
+    return found ? 0 : 0xC0000BB8; /* PDH_CSTATUS_NO_OBJECT */
+}
+
+DWORD PdhCollectQueryData(void *handle) {
+    Query *query = handle;
+    if (!query) return 0xC0000BBC; /* PDH_INVALID_HANDLE */
+    pthread_mutex_lock(&lock);
+    load();
+    query->count = engine_count;
+    memcpy(query->items, engines, sizeof engines);
+    query->collected = 1;
+    pthread_mutex_unlock(&lock);
+    return 0;
+}
+
+/* Without a buffer, or with one too small, tells the size needed; the names follow the items. */
+DWORD PdhGetFormattedCounterArrayW(void *counter, DWORD format, DWORD *bytes, DWORD *count, void *buffer) {
+    Query *query = counter;
+    if (!query) return 0xC0000BBC; /* PDH_INVALID_HANDLE */
+    if (!query->collected) return 0x800007D5; /* PDH_NO_DATA */
+    DWORD needed = query->count * sizeof(CounterItem);
+    for (int i = 0; i < query->count; i++) needed += 2 * (strlen(query->items[i].instance) + 1);
+    *count = query->count;
+    if (!buffer || *bytes < needed) { *bytes = needed; return 0x800007D2; /* PDH_MORE_DATA */ }
+    CounterItem *items = buffer;
+    WCHAR *names = (WCHAR *)(items + query->count);
+    for (int i = 0; i < query->count; i++) {
+        items[i] = (CounterItem){ names, 0, query->items[i].percent };
+        names += widen(query->items[i].instance, names, 128) + 1;
+    }
+    *bytes = needed;
+    return 0;
+}
+
+DWORD PdhCloseQuery(void *query) { free(query); return 0; }
+
+/* COM objects: a function table pointer first. Factory slot 12 enumerates, adapter slot 10 describes. */
+typedef struct { void **table; Adapter adapter; } Object;
+typedef struct { WCHAR name[128]; DWORD vendor, device, subsystem, revision; size_t video, system, shared; DWORD luid_low; int32_t luid_high; DWORD flags; } AdapterDescription;
+
+static DWORD release(Object *object) { free(object); return 0; }
+
+static int describe(Object *object, AdapterDescription *description) {
+    memset(description, 0, sizeof *description);
+    widen(object->adapter.name, description->name, 128);
+    description->luid_low = object->adapter.luid_low;
+    description->luid_high = (int32_t)object->adapter.luid_high;
+    description->flags = object->adapter.flags;
+    return 0;
+}
+
+static void *adapter_table[11] = { NULL, NULL, (void *)release, [10] = (void *)describe };
+
+static int enumerate(Object *factory, DWORD index, Object **adapter) {
+    pthread_mutex_lock(&lock);
+    load();
+    Object *object = index < (DWORD)adapter_count ? malloc(sizeof(Object)) : NULL;
+    if (object) *object = (Object){ adapter_table, adapters[index] };
+    pthread_mutex_unlock(&lock);
+    *adapter = object;
+    return object ? 0 : (int)0x887A0002; /* DXGI_ERROR_NOT_FOUND */
+}
+
+static void *factory_table[13] = { NULL, NULL, (void *)release, [12] = (void *)enumerate };
+
+int CreateDXGIFactory1(void *iid, void **factory) {
+    Object *object = calloc(1, sizeof(Object));
+    if (object) object->table = factory_table;
+    *factory = object;
+    return object ? 0 : (int)0x8007000E; /* E_OUTOFMEMORY */
+}

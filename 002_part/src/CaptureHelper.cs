@@ -260,6 +260,18 @@ internal sealed class CursorFreeCapture : IDisposable {
                     // stops the run.
                     if (width < 1 || height < 1 || width > 16384 || height > 16384)
                         throw new InvalidOperationException("Invalid capture dimensions");
+                    // The pool buffers keep the size fixed at configuration, so after the monitor's
+                    // resolution or scale changes the pool is recreated at the new size, the size is
+                    // announced again, and this frame, still in an old buffer, is dropped.
+                    if (width != captureWidth || height != captureHeight) {
+                        sender.Recreate(projectedDevice,
+                            Windows.Graphics.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized, 2,
+                            frame.ContentSize);
+                        captureWidth = width; captureHeight = height;
+                        Write(new { type = "ready", token = token, width = captureWidth,
+                            height = captureHeight, cursorEmbedded = false });
+                        return;
+                    }
                     var accessId = new Guid("6f15aaf2-d208-4e89-9ab4-489535d34f9c");
                     // Unwraps the frame surface to a native interface pointer, which is released
                     // in finally.

@@ -91,6 +91,11 @@ namespace Windows.Graphics.Capture {
             throw new NotSupportedException("Windows Graphics Capture unavailable");
         }
 
+        public void Recreate(IDirect3DDevice device, DirectXPixelFormat format, int buffers,
+            SizeInt32 size) {
+            throw new NotSupportedException("Windows Graphics Capture unavailable");
+        }
+
         public Direct3D11CaptureFrame TryGetNextFrame() {
             return null;
         }

@@ -1,6 +1,6 @@
 /*
  * STAND-IN, not the Windows Runtime: the few Windows.Graphics.Capture, DirectX and Foundation
- * types that 002_part/src/CaptureHelper.cs names, so the capture helper builds for net48 and runs
+ * types that CaptureHelper/CaptureHelper.cs names, so the capture helper builds for net48 and runs
  * under Mono. Screen capture is a device and renderer that this machine lacks, so
  * GraphicsCaptureSession.IsSupported() answers false, as on a Windows without it, and every
  * capture entry point throws NotSupportedException instead of producing frames.

@@ -276,7 +276,7 @@ internal sealed class CursorFreeCapture : IDisposable {
                     // Unwraps the frame surface to a native interface pointer, which is released
                     // in finally.
                     var source = ((NativeMethods.SurfaceAccess)frame.Surface).GetInterface(ref accessId);
-                    IntPtr texture = IntPtr.Zero, texture2 = IntPtr.Zero, shared = IntPtr.Zero;
+                    IntPtr texture = IntPtr.Zero, resource = IntPtr.Zero, shared = IntPtr.Zero;
                     try {
                         // Each frame gets a new texture of the content size with the flags shown;
                         // the parent receives this copy, not the pool buffer, which goes back to
@@ -309,9 +309,9 @@ internal sealed class CursorFreeCapture : IDisposable {
                         if (result != 0 || done == 0) throw new InvalidOperationException("GPU copy timed out");
                         // Queries the texture for the interface with this GUID; its
                         // ResourceSharedHandle slot creates the handle that is shared.
-                        texture2 = NativeMethods.Query(texture, "30961379-4609-4A41-998E-54FE567EE0C1");
-                        Marshal.ThrowExceptionForHR(NativeMethods.Method<NativeMethods.SharedHandle>(texture2,
-                                NativeMethods.ResourceSharedHandle)(texture2, IntPtr.Zero,
+                        resource = NativeMethods.Query(texture, "30961379-4609-4A41-998E-54FE567EE0C1");
+                        Marshal.ThrowExceptionForHR(NativeMethods.Method<NativeMethods.SharedHandle>(resource,
+                                NativeMethods.ResourceSharedHandle)(resource, IntPtr.Zero,
                                 0x80000001, IntPtr.Zero, out shared));
                         IntPtr duplicated;
                         // The handle is duplicated into the parent; the local handle is closed in
@@ -333,7 +333,7 @@ internal sealed class CursorFreeCapture : IDisposable {
                             height = height, timestamp = checked((long)(clock.Elapsed.TotalMilliseconds * 1000.0)) });
                     } finally {
                         if (shared != IntPtr.Zero) NativeMethods.CloseHandle(shared);
-                        if (texture2 != IntPtr.Zero) Marshal.Release(texture2);
+                        if (resource != IntPtr.Zero) Marshal.Release(resource);
                         if (texture != IntPtr.Zero) Marshal.Release(texture);
                         Marshal.Release(source);
                     }

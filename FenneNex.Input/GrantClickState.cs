@@ -82,10 +82,10 @@ namespace FenneNex.Input {
                     this.ResetGesture();
                 }
             } else {
-                int victim = Interlocked.Exchange(ref this.pressed, 0);
+                int pressedLayout = Interlocked.Exchange(ref this.pressed, 0);
                 // Example: a down with layout 7, then an up with 7, records request 7; an up with
                 // 5 clears both.
-                if (victim == layout) {
+                if (pressedLayout == layout) {
                     Interlocked.CompareExchange(ref this.requested, layout, 0);
                 } else {
                     this.ResetGesture();
@@ -109,10 +109,10 @@ namespace FenneNex.Input {
                 this.ResetGesture();
                 return Interlocked.CompareExchange(ref this.terminal, 0, 0);
             }
-            int victim = Interlocked.CompareExchange(ref this.requested, 0, 0);
-            if (victim != 0) {
+            int requestedLayout = Interlocked.CompareExchange(ref this.requested, 0, 0);
+            if (requestedLayout != 0) {
                 // The request counts only if the layout seen now still equals the one clicked.
-                if (victim == layout) {
+                if (requestedLayout == layout) {
                     Interlocked.CompareExchange(ref this.terminal, 1, 0);
                 } else {
                     this.ResetGesture();

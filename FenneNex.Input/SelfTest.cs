@@ -315,12 +315,12 @@ namespace FenneNex.Input {
                 controller.Handle("{\"type\":\"key\",\"code\":\"ShiftLeft\",\"key\":\"Shift\",\"down\":true}");
                 priority.SetAvailable(false);
                 controller.PollPriority();
-                var morePassiveReleases = backend.Releases;
+                var releasesBeforeRefusedInput = backend.Releases;
                 controller.Handle("{\"type\":\"start\",\"bounds\":{\"x\":0,\"y\":0,\"width\":1920,\"height\":1080}}");
                 controller.Handle("{\"type\":\"move\",\"x\":0.2,\"y\":0.7}");
                 controller.Handle("{\"type\":\"key\",\"code\":\"ShiftLeft\",\"key\":\"Shift\",\"down\":true}");
                 Check(priority.Blocked && controller.HeldKeyCount == 0 &&
-                    backend.Moves == movesBefore + 1 && backend.Releases == morePassiveReleases,
+                    backend.Moves == movesBefore + 1 && backend.Releases == releasesBeforeRefusedInput,
                     "Missing hook monitor did not fail closed and release keys.");
 
                 // With the monitor restored, a default test-local-input acts as a physical event

@@ -115,10 +115,10 @@ namespace FenneNex.Input
                 {
                     return;
                 }
-                var factoryPtr = Marshal.ReadIntPtr(factory);
+                var factoryVtable = Marshal.ReadIntPtr(factory);
                 // Takes the function pointer at slot 12 of the factory's table and calls it as
                 // EnumAdapter, whose first argument is the factory itself.
-                var enumerate = (EnumAdapter)Marshal.GetDelegateForFunctionPointer(Marshal.ReadIntPtr(factoryPtr, 12 * IntPtr.Size), typeof(EnumAdapter));
+                var enumerate = (EnumAdapter)Marshal.GetDelegateForFunctionPointer(Marshal.ReadIntPtr(factoryVtable, 12 * IntPtr.Size), typeof(EnumAdapter));
                 // Looks at up to 16 adapters and stops at the first index the enumeration refuses.
                 for (uint index = 0; index < 16; index += 1)
                 {
@@ -129,8 +129,8 @@ namespace FenneNex.Input
                     }
                     try
                     {
-                        var adapterPtr = Marshal.ReadIntPtr(adapter);
-                        var describe = (GetDescription)Marshal.GetDelegateForFunctionPointer(Marshal.ReadIntPtr(adapterPtr, 10 * IntPtr.Size), typeof(GetDescription));
+                        var adapterVtable = Marshal.ReadIntPtr(adapter);
+                        var describe = (GetDescription)Marshal.GetDelegateForFunctionPointer(Marshal.ReadIntPtr(adapterVtable, 10 * IntPtr.Size), typeof(GetDescription));
                         AdapterDescription item;
                         if (describe(adapter, out item) == 0)
                         {
@@ -197,7 +197,7 @@ namespace FenneNex.Input
             {
                 return null;
             }
-            return Clamp(100 * (total - (double)(idle - oldIdle)) / total);
+            return Clamp(100 * (total - (idle - oldIdle)) / total);
         }
 
         /// <summary>
@@ -414,11 +414,10 @@ namespace FenneNex.Input
             object ram = null;
             if (GlobalMemoryStatusEx(memory) && memory.Total > 0)
             {
-                var total = memory.Total;
                 var used = memory.Total - memory.Available;
                 // Percent is used over total physical memory; appBytes is the summed working sets,
                 // or null when no process was read.
-                ram = new { totalBytes = total, usedBytes = used, percent = Clamp(100.0 * (memory.Total - memory.Available) / memory.Total), appBytes = count > 0 ? (long?)workingSet : null };
+                ram = new { totalBytes = memory.Total, usedBytes = used, percent = Clamp(100.0 * used / memory.Total), appBytes = count > 0 ? (long?)workingSet : null };
             }
             // Gpus runs with the same pid set, so graphics application load includes this process
             // too.

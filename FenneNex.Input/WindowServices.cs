@@ -91,7 +91,7 @@ namespace FenneNex.Input {
     /// entries.
     /// </summary>
     private static readonly Dictionary<uint,string> Names = new Dictionary<uint,string>();
-    private static System.Diagnostics.Stopwatch clock;
+    private static Stopwatch clock;
     private static LocalPriorityState priority; private static DesktopGuard desktop;
     /// <summary>
     /// lastMove starts at -1000 so the first move passes the 250 ms spacing test in Move. lease and
@@ -227,7 +227,7 @@ namespace FenneNex.Input {
         w.Title=title; w.App=AppName(pid,title); w.Monitor=monitor.Name;
         // A move is offered only when some of the 0xC00000 style bits are set and the target's
         // value from Integrity does not exceed this process's.
-        long ex=GetWindowLongPtr(handle,-16).ToInt64(); w.Movable=(ex&0xC00000)!=0&&!(Integrity(pid)>ownIntegrity); Windows[handle]=w; found.Add(handle);
+        long style=GetWindowLongPtr(handle,-16).ToInt64(); w.Movable=(style&0xC00000)!=0&&!(Integrity(pid)>ownIntegrity); Windows[handle]=w; found.Add(handle);
         // Notices start only after the first Snapshot. They cover new windows and windows that
         // just became foreground, unless moved within the last 5000 ms.
         if (initialized&&(fresh||(handle==focused&&handle!=foreground))&&(!suppress.ContainsKey(w.Id)||clock.ElapsedMilliseconds-suppress[w.Id]>5000)) notices.Add(w);
@@ -241,7 +241,7 @@ namespace FenneNex.Input {
       List<object> windows=new List<object>(); foreach(Window w in Windows.Values) windows.Add(w.Json());
       List<object> monitorJson=new List<object>(); foreach(Monitor m in monitors) monitorJson.Add(m.Json());
       string focusedId=Windows.ContainsKey(focused)?Windows[focused].Id:null;
-      object data=new { type="windows",windows=windows,monitors=monitorJson,activeId=focusedId }; string json=Json.Serialize(data);
+      string json=Json.Serialize(new { type="windows",windows=windows,monitors=monitorJson,activeId=focusedId });
       // The digest covers the payload without sampledAt, so the timestamp alone never forces
       // output. Ticks/10000 is milliseconds since year 1, and the subtraction gives Unix epoch
       // milliseconds.
@@ -273,14 +273,13 @@ namespace FenneNex.Input {
     /// </summary>
     private static void Move(Dictionary<string,object> command) {
       string requestId=Text(command,"requestId"),windowId=Text(command,"windowId"),destination=Text(command,"monitor"); Guid parsed; if (!Guid.TryParse(requestId,out parsed)) return;
-      string message="Das Fenster kann gerade nicht verschoben werden."; bool moved=false; Rect proof=new Rect();
+      string message="Das Fenster kann gerade nicht verschoben werden."; bool moved=false; Rect planned=new Rect();
       // Needs a valid lease and desktop, an epoch equal to the last grant and not revoked, a grant
       // within 2500 ms, and no local priority block.
       bool consent=Allowed()&&epoch!=null&&Text(command,"epoch")==epoch&&clock.ElapsedMilliseconds-grantLease<=2500&&!priority.Blocked;
-      long rateNow=clock.ElapsedMilliseconds;
       // Moves are spaced at least 250 ms apart. lastMove is set before the lookup, so failed
       // attempts also count.
-      if (consent&&rateNow-lastMove>=250) {
+      if (consent&&clock.ElapsedMilliseconds-lastMove>=250) {
         lastMove=clock.ElapsedMilliseconds;
         Window window=null; foreach(Window candidate in Windows.Values) if(candidate.Id==windowId) window=candidate;
         // Monitors are re-read here so that the destination name and source handle match the
@@ -298,7 +297,7 @@ namespace FenneNex.Input {
             // Relocate works in work-area coordinates and the result is shifted back by the
             // target's offset. An exception from Relocate reaches the reader's catch and ends the
             // run.
-            proof=Relocate(normal,source.Work,target.Work,target.Dpi/source.Dpi); Rect local=proof; local.Left-=target.Work.Left-target.Bounds.Left; local.Right-=target.Work.Left-target.Bounds.Left; local.Top-=target.Work.Top-target.Bounds.Top; local.Bottom-=target.Work.Top-target.Bounds.Top; placement.Normal=local; placement.Flags|=0x0004;
+            planned=Relocate(normal,source.Work,target.Work,target.Dpi/source.Dpi); Rect local=planned; local.Left-=target.Work.Left-target.Bounds.Left; local.Right-=target.Work.Left-target.Bounds.Left; local.Top-=target.Work.Top-target.Bounds.Top; local.Bottom-=target.Work.Top-target.Bounds.Top; placement.Normal=local; placement.Flags|=0x0004;
             // Authorization and priority are checked again just before applying.
             if (Allowed()&&!priority.Blocked) {
               if(dryRun){
@@ -313,9 +312,9 @@ namespace FenneNex.Input {
           }
         }
       }
-      // plannedBounds is filled only for a successful dry run, where proof holds the computed
+      // plannedBounds is filled only for a successful dry run, where planned holds the computed
       // screen rectangle.
-      Emit(new { type="window-result",requestId=requestId,windowId=windowId,ok=moved,message=moved?"Fenster verschoben.":message,dryRun=dryRun,plannedBounds=dryRun&&moved?(object)JsonRect(proof):null });
+      Emit(new { type="window-result",requestId=requestId,windowId=windowId,ok=moved,message=moved?"Fenster verschoben.":message,dryRun=dryRun,plannedBounds=dryRun&&moved?(object)JsonRect(planned):null });
       // Refreshes state immediately after a real or simulated move rather than waiting for the
       // timer.
       if (moved) Snapshot();
